@@ -1,0 +1,29 @@
+namespace mojikanakun.Properties
+{
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
+    {
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+
+        public static Settings Default
+        {
+            get
+            {
+                return defaultInstance;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string LastFolder
+        {
+            get
+            {
+                return ((string)(this["LastFolder"]));
+            }
+            set
+            {
+                this["LastFolder"] = value;
+            }
+        }
+    }
+}
