@@ -40,11 +40,21 @@ public class BlueMenuRenderer : ToolStripProfessionalRenderer
     }
 }
 
+// アクセスキー（&F など）は Alt を押している間だけ受け付けるメニューバー
+public class AltMnemonicMenuStrip : MenuStrip
+{
+    protected override bool ProcessMnemonic(char charCode)
+    {
+        if ((Control.ModifierKeys & Keys.Alt) != Keys.Alt) return false;
+        return base.ProcessMnemonic(charCode);
+    }
+}
+
 public static class MenuHelper
 {
     public static MenuStrip CreateMenuStrip()
     {
-        var menuStrip = new MenuStrip
+        var menuStrip = new AltMnemonicMenuStrip
         {
             Font = new Font("Meiryo", 14)
         };
