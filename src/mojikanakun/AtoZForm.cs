@@ -352,6 +352,7 @@ namespace mojikanakun
             if (!string.IsNullOrEmpty(errorStr))
                 result += "\n" + errorStr;
             results.Add(result);
+            isResultExported = false;
             string clip = $"{lblTimer.Text}、{lblAccuracy.Text}、エラー {errorCounts.Values.Sum()}";
             if (!string.IsNullOrEmpty(errorStr))
                 clip += "、" + errorStr;
@@ -389,7 +390,7 @@ namespace mojikanakun
 
             lblErrorDetails.Text = string.Join("  ", errorCounts.Select(kv => $"{kv.Key}{kv.Value}"));
 
-            if (showGuide && timer.Enabled && currentIndex < letters.Count - 1)
+            if (showGuide && timer.Enabled && currentIndex < letters.Count)
                 ReadGuide();
         }
 

@@ -423,7 +423,7 @@ Spaceキーでスタートします。
             lblAccuracy.Text = $"正確率 {accuracy:0.0}%";
             lblErrorDetails.Text = string.Join("  ", errorCounts.Select(kv => $"{kv.Key}{kv.Value}"));
 
-            if (showGuide && timer.Enabled && currentIndex < letters.Count - 1)
+            if (showGuide && timer.Enabled && currentIndex < letters.Count)
             {
                 ReadGuide();
             }

@@ -703,7 +703,11 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                     {
                         int skippedChars = totalMistakes + skipCount;
                         accuracy = totalChars > 0 ? (double)(totalChars - skippedChars) / totalChars * 100 : 100;
+                        accuracy = Math.Max(0, accuracy);
                     }
+
+                    double minutes = (DateTime.Now - startTime).TotalMinutes;
+                    int speed = minutes > 0 ? (int)(typedCharCount / minutes) : 0;
 
                     roundResults.Add(new RoundResult
                     {
@@ -711,7 +715,8 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                         CorrectionCount = correctionCount,
                         Mistakes = new Dictionary<char, int>(mistakeCount),
                         SkipCount = skipCount,
-                        Accuracy = accuracy
+                        Accuracy = accuracy,
+                        Speed = speed
                     });
                 }
                 txtDisplay.Text = "START:Enter";

@@ -777,12 +777,17 @@ namespace mojikanakun
                     else
                     {
                         // Here accuracy is (all characters − mistakes − skips) / all characters ×
-                        // 100: 20 characters, 2 mistakes and 1 skip give 85.0.
+                        // 100, floored at 0: 20 characters, 2 mistakes and 1 skip give 85.0.
                         int totalSkip = totalMistakes + skipCount;
                         accuracy = totalCharCount > 0
                             ? ((double)(totalCharCount - totalSkip) / totalCharCount) * 100
                             : 100;
+                        accuracy = Math.Max(0, accuracy);
                     }
+
+                    // Speed is recorded as in GoToNextLine: correct characters per elapsed minute.
+                    double elapsedMinutes = (DateTime.Now - startTime).TotalMinutes;
+                    int speed = elapsedMinutes > 0 ? (int)(typedCharCount / elapsedMinutes) : 0;
 
                     roundResults.Add(new RoundResult
                     {
@@ -790,7 +795,8 @@ namespace mojikanakun
                         CorrectionCount = correctionCount,
                         Mistakes = new Dictionary<char, int>(mistakeCount),
                         SkipCount = skipCount,
-                        Accuracy = accuracy
+                        Accuracy = accuracy,
+                        Speed = speed
                     });
                 }
                 
@@ -1271,8 +1277,7 @@ namespace mojikanakun
         }
 
         /// <summary>
-        /// One finished round as stored for the report and in session files. Accuracy defaults to
-        /// 100 and Speed to 0 when a round is recorded without them.
+        /// One finished round as stored for the report and in session files.
         /// </summary>
         private class RoundResult
         {
