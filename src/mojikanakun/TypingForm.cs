@@ -624,6 +624,7 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                     Accuracy = accuracy,
                     Speed = speed
                 });
+                isSaved = false;
 
                 txtDisplay.Text = "START:Enter";
                 txtInput.Text = "";
@@ -718,6 +719,7 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                         Accuracy = accuracy,
                         Speed = speed
                     });
+                    isSaved = false;
                 }
                 txtDisplay.Text = "START:Enter";
                 txtInput.Text = "";

@@ -682,6 +682,7 @@ namespace mojikanakun
                     Accuracy = accuracy,
                     Speed = speed
                 });
+                isSaved = false;
                 
                 // The mistake dictionary is copied into the result, so clearing mistakeCount in
                 // the next round does not change recorded rounds.
@@ -798,6 +799,7 @@ namespace mojikanakun
                         Accuracy = accuracy,
                         Speed = speed
                     });
+                    isSaved = false;
                 }
                 
                 txtDisplay.Text = "START:Enter";

@@ -74,18 +74,32 @@ namespace mojikanakun.Tests
                 Assert.Contains("訂正 1\nミス い1 \nスキップ 0\n", page);
                 Assert.Contains("正確率 80.0%\n\n【累計】", page);
 
-                string asked = null;
-                Ui.WhenOpen(f => f.Text == "確認", f => { asked = f.Text; Ui.Click(f, "Cancel"); });
-                Ui.Call(form, "Exit_Click", null, EventArgs.Empty);
-                Assert.NotNull(asked);
-                Assert.False(form.IsDisposed);
-
                 string path = Ui.TempFile("入力練習成績.txt");
                 Ui.AnswerFileDialog(path);
                 Ui.Call(form, "ExportResults_Click", null, EventArgs.Empty);
                 Assert.Equal(page, File.ReadAllText(path, Encoding.UTF8).Replace("\r\n", "\n"));
             }
             finally { form.Close(); }
+        }
+
+        [Fact]
+        public void ExitAsksAgainAfterARoundPlayedSinceTheLastSave() => AssertExitAsksAfterALaterRound(new TypingForm());
+
+        internal static void AssertExitAsksAfterALaterRound(Form form)
+        {
+            Open(form, "exit.txt", "a\n", Encoding.ASCII);
+            Key(form, Keys.Enter);
+            Type(form, "a");
+            Ui.AnswerFileDialog(Ui.TempFile("exit成績.txt"));
+            Ui.Call(form, "ExportResults_Click", null, EventArgs.Empty);
+            Key(form, Keys.Enter);
+            Type(form, "a");
+            string asked = null;
+            Ui.WhenOpen(f => f.Text == "確認", f => { asked = f.Text; Ui.Click(f, "Cancel"); });
+            Ui.Call(form, "Exit_Click", null, EventArgs.Empty);
+            Assert.NotNull(asked);
+            Assert.False(form.IsDisposed);
+            form.Close();
         }
 
         [Fact]

@@ -36,6 +36,9 @@ namespace mojikanakun.Tests
         }
 
         [Fact]
+        public void ExitAsksAgainAfterARoundPlayedSinceTheLastSave() => TypingFormTests.AssertExitAsksAfterALaterRound(new TypingRForm());
+
+        [Fact]
         public void DetectEncodingTellsUtf8FromShiftJis() => TypingFormTests.AssertDetectEncoding(new TypingRForm());
 
         [Fact]
