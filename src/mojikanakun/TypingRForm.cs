@@ -445,7 +445,7 @@ namespace mojikanakun
         }
 
         /// <summary>
-        /// Asks only when at least one round was recorded and no report save has run. Yes saves and
+        /// Asks only when a round was recorded after the last report save. Yes saves and
         /// then closes, No closes, and Cancel leaves the window open.
         /// </summary>
         private void Exit_Click(object sender, EventArgs e)
