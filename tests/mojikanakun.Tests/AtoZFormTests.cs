@@ -54,7 +54,6 @@ namespace mojikanakun.Tests
         {
             var form = Ui.Show(new AtoZForm());
             string path = Ui.TempFile("AtoZ成績.txt");
-            File.Delete(path);
             Drill.PlayRound(form);
             Ui.AnswerFileDialog(path);
             Ui.Call(form, "ExportResults", null, EventArgs.Empty);
@@ -65,7 +64,7 @@ namespace mojikanakun.Tests
 
             Drill.PlayRound(form);
             string asked = null;
-            Ui.WhenOpen(f => f.Text == "確認", f => { asked = f.Controls.OfType<Label>().FirstOrDefault()?.Text ?? f.Text; Ui.Click(f, "Cancel"); });
+            Ui.WhenOpen(f => f.Text == "確認", f => { asked = f.Text; Ui.Click(f, "Cancel"); });
             form.Close();
             Assert.NotNull(asked);
             Assert.False(form.IsDisposed);

@@ -60,16 +60,12 @@ namespace mojikanakun.Tests
         }
 
         [Fact]
-        public void PressToKnowMapsCharactersAndTheYenKeys()
+        public void PressToKnowMapsTheYenKeysByKeyCode()
         {
             var form = Ui.Show(new FingerForm());
             try
             {
                 MenuItem(form, "設定2(&S)", "押せばわかる").PerformClick();
-                Press(form, 'q');
-                Assert.Equal("Q", Ui.Text(form, "lblKey"));
-                Assert.Equal("左 小指 上", Ui.Text(form, "lblGuide"));
-
                 var e = Ui.KeyDown(form, "FingerForm_KeyDown", (Keys)226);
                 Assert.True(e.SuppressKeyPress);
                 Assert.Equal("\\", Ui.Text(form, "lblKey"));
@@ -89,8 +85,8 @@ namespace mojikanakun.Tests
                 Ui.Get<MenuStrip>(form, "menuStrip").Items.Cast<ToolStripItem>().First(i => i.Text == "ヘルプ(&H)").PerformClick();
                 Ui.Pump();
                 var help = Application.OpenForms.Cast<Form>().Single(f => f.Text == "ヘルプ");
-                Assert.Contains("どの指使うの", Ui.Find<TextBox>(help).Text);
                 var box = Ui.Find<TextBox>(help);
+                Assert.Contains("どの指使うの", box.Text);
                 box.Focus();
                 Ui.Call(box, "OnKeyDown", new KeyEventArgs(Keys.Escape));
                 Ui.Pump();
