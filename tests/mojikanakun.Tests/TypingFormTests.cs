@@ -183,6 +183,7 @@ namespace mojikanakun.Tests
             Type(form, "x");
             Backspace(form);
             Type(form, first);
+            Ui.Pump(1100);
             Ui.AnswerFileDialog(session);
             Ui.Call(form, "ContinueSave_Click", null, EventArgs.Empty);
             form.Close();
@@ -191,7 +192,7 @@ namespace mojikanakun.Tests
             Ui.AnswerFileDialog(session);
             Ui.Call(resumed, "ContinueLoad_Click", null, EventArgs.Empty);
             Assert.Equal(second, Display(resumed));
-            Assert.Matches(@"^\d\d分\d\d秒\d  訂正 1  行 2/2 残り 1  \nミス " + first[0] + "1 $", Info(resumed));
+            Assert.Matches(@"^00分0[1-9]秒\d  訂正 1  行 2/2 残り 1  \nミス " + first[0] + "1 $", Info(resumed));
             Type(resumed, second);
             Assert.Contains("1回目", Report(resumed));
             Ui.AnswerFileDialog(session = Ui.TempFile("継続アシスト.txt"));
