@@ -42,7 +42,7 @@ namespace mojikanakun.Tests
         // 記録した成績を捨てて閉じる（保存の確認を出さない）
         public static void Close(Form form)
         {
-            ((System.Collections.IList)form.GetType().GetField("results", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(form)).Clear();
+            Ui.Get<System.Collections.IList>(form, "results").Clear();
             form.Close();
         }
 
