@@ -277,6 +277,7 @@ namespace mojikanakun
             }
 
             if (!timer.Enabled) return;
+            if (e.KeyCode == Keys.ShiftKey || e.KeyCode == Keys.ControlKey || e.KeyCode == Keys.Menu) return;
 
             char expected = letters[currentIndex];
             char pressed = char.ToUpper((char)e.KeyValue);
@@ -342,6 +343,7 @@ namespace mojikanakun
         {
             stopwatch.Stop();
             timer.Stop();
+            UpdateTimer();
             lblStart.Text = "START: Space";
             lblLetter.Text = "";
             lblGuide.Text = "";
@@ -495,7 +497,7 @@ namespace mojikanakun
                 }
             }
 
-            var resultsForm = new ResultsForm(sb.ToString());
+            using var resultsForm = new ResultsForm(sb.ToString());
             resultsForm.ShowDialog();
         }
 

@@ -300,6 +300,7 @@ Spaceキーでスタートします。
                 StartTest(); e.Handled = true; return;
             }
             if (!timer.Enabled) return;
+            if (e.KeyCode == Keys.ShiftKey || e.KeyCode == Keys.ControlKey || e.KeyCode == Keys.Menu) return;
 
             char target = letters[currentIndex];
             char typed = char.ToUpper((char)e.KeyValue);
@@ -370,6 +371,7 @@ Spaceキーでスタートします。
         {
             stopwatch.Stop();
             timer.Stop();
+            UpdateTimer();
             lblStart.Text = "START: Space";
             lblLetter.Text = "";
             lblGuide.Text = "";
@@ -535,7 +537,7 @@ Spaceキーでスタートします。
                 }
             }
 
-            var resultsPage = new ResultsForm(sb.ToString());
+            using var resultsPage = new ResultsForm(sb.ToString());
             resultsPage.ShowDialog();
         }
 

@@ -218,11 +218,11 @@ namespace mojikanakun
                 try
                 {
                     Clipboard.Clear();
+                    Clipboard.SetText(currentLabel.Text);
                 }
                 catch
                 {
                 }
-                Clipboard.SetText(currentLabel.Text);
 
                 // クリップボードを短時間保持してからメニュー名に差し替える
                 Timer t2 = new Timer();
@@ -234,11 +234,11 @@ namespace mojikanakun
                     try
                     {
                         Clipboard.Clear();
+                        Clipboard.SetText("もじかなくんメニュー");
                     }
                     catch
                     {
                     }
-                    Clipboard.SetText("もじかなくんメニュー");
                 };
                 t2.Start();
             };

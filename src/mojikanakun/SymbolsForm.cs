@@ -93,7 +93,7 @@ namespace mojikanakun
             fileMenu.DropDownItems.Add("成績ページ(&R)", null, ShowResultsPage);
             fileMenu.DropDownItems.Add("成績保存(&D)", null, ExportResults);
             fileMenu.DropDownItems.Add("終了(&X)", null, (s, e) => this.Close());
-            ToolStripMenuItem settingsMenu = new("設定(&&S)");
+            ToolStripMenuItem settingsMenu = new("設定(&S)");
             settingsMenu.DropDownItems.Add("指ガイドあり(&G)", null, (s, e) => { showGuide = true; UpdateDisplay(); });
             settingsMenu.DropDownItems.Add("指ガイドなし(&N)", null, (s, e) => { showGuide = false; lblGuide.Text = ""; UpdateDisplay(); });
             menuStrip.Items.Add(fileMenu);
@@ -342,6 +342,7 @@ namespace mojikanakun
         {
             stopwatch.Stop();
             timer.Stop();
+            UpdateTimer();
             lblStart.Text = "START: Space";
             lblLetter.Text = "";
             lblGuide.Text = "";
@@ -523,7 +524,7 @@ namespace mojikanakun
                 }
             }
 
-            var resultsForm = new ResultsForm(sb.ToString());
+            using var resultsForm = new ResultsForm(sb.ToString());
             resultsForm.ShowDialog();
         }
 

@@ -341,7 +341,7 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
             }
             try
             {
-                string text = File.ReadAllText(filePath, Encoding.UTF8);
+                string text = File.ReadAllText(filePath, new UTF8Encoding(false, true));
                 byte[] sjisBytes = Encoding.GetEncoding("Shift_JIS").GetBytes(text);
                 string sjisText = Encoding.GetEncoding("Shift_JIS").GetString(sjisBytes);
                 if (text.Equals(sjisText))
@@ -357,7 +357,7 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
             }
             catch (DecoderFallbackException) { return Encoding.GetEncoding("Shift_JIS"); }
             catch (Exception) { return Encoding.GetEncoding("Shift_JIS"); }
-            return Encoding.GetEncoding("Shift_JIS");
+            return Encoding.UTF8;
         }
 
         private void OpenFile_Click(object sender, EventArgs e)
@@ -421,7 +421,7 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                 if (result == DialogResult.Yes)
                 {
                     ExportResults_Click(sender, e);
-                    this.Close();
+                    if (isSaved) this.Close();
                 }
                 else if (result == DialogResult.No)
                 {
@@ -492,7 +492,6 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
             }
             else if (e.Alt && e.KeyCode == Keys.Right)
             {
-                skipCount++;
                 SkipLine();
                 e.SuppressKeyPress = true;
             }
@@ -684,6 +683,8 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
 
         private void SkipLine()
         {
+            if (currentLineIndex == -1 || isFinished) return;
+            skipCount++;
             currentLineIndex++;
 
             if (currentLineIndex >= randomLines.Count)
@@ -919,9 +920,9 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                 if (sfd.ShowDialog() == DialogResult.OK)
                 {
                     File.WriteAllText(sfd.FileName, text, Encoding.UTF8);
+                    isSaved = true;
                 }
             }
-            isSaved = true;
         }
 
         private string BuildResultsText()
@@ -1061,6 +1062,7 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                             CurrentLineIndex = currentLineIndex,
                             CorrectionCount = correctionCount,
                             SkipCount = skipCount,
+                            TypedCharCount = typedCharCount,
                             MistakeCount = mistakeCount,
                             RoundResults = roundResults,
                             ElapsedTime = currentLineIndex >= 0 ? DateTime.Now - startTime : TimeSpan.Zero
@@ -1097,6 +1099,7 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                             currentLineIndex = continueData.CurrentLineIndex;
                             correctionCount = continueData.CorrectionCount;
                             skipCount = continueData.SkipCount;
+                            typedCharCount = continueData.TypedCharCount;
                             mistakeCount = continueData.MistakeCount ?? new Dictionary<char, int>();
                             roundResults = continueData.RoundResults ?? new List<RoundResult>();
                             previousInputLength = 0;
@@ -1151,6 +1154,7 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
             public int CurrentLineIndex { get; set; } = -1;
             public int CorrectionCount { get; set; } = 0;
             public int SkipCount { get; set; } = 0;
+            public int TypedCharCount { get; set; } = 0;
             public Dictionary<char, int> MistakeCount { get; set; } = new Dictionary<char, int>();
             public TimeSpan ElapsedTime { get; set; } = TimeSpan.Zero;
             public List<RoundResult> RoundResults { get; set; } = new List<RoundResult>();

@@ -312,8 +312,8 @@ namespace mojikanakun
 
         /// <summary>
         /// Picks UTF-8 or Shift_JIS for a practice file. A UTF-8 byte order mark wins outright;
-        /// otherwise the file must survive a round trip before UTF-8 is chosen, and every failure
-        /// path falls back to Shift_JIS.
+        /// otherwise the file must be valid UTF-8 before UTF-8 is chosen, and every failure path
+        /// falls back to Shift_JIS.
         /// </summary>
         private Encoding DetectEncoding(string filePath)
         {
@@ -337,11 +337,11 @@ namespace mojikanakun
 
             try
             {
-                // The text is read as UTF-8 and pushed through Shift_JIS and back. Any character
-                // Shift_JIS cannot hold comes back changed, including the replacement characters
-                // produced from bytes that are not valid UTF-8. A file saved as Shift_JIS
-                // therefore fails the comparison and reaches the final Shift_JIS return.
-                string utf8Text = File.ReadAllText(filePath, Encoding.UTF8);
+                // The text is read as strict UTF-8, so bytes that are not valid UTF-8, as in a file
+                // saved as Shift_JIS, throw and reach the Shift_JIS catch below. The text is then
+                // pushed through Shift_JIS and back; valid UTF-8 with characters Shift_JIS cannot
+                // hold fails the comparison and reaches the final UTF-8 return.
+                string utf8Text = File.ReadAllText(filePath, new UTF8Encoding(false, true));
                 byte[] reEncodedSjis = Encoding.GetEncoding("Shift_JIS").GetBytes(utf8Text);
                 string roundTrip = Encoding.GetEncoding("Shift_JIS").GetString(reEncodedSjis);
 
@@ -375,7 +375,7 @@ namespace mojikanakun
                 return Encoding.GetEncoding("Shift_JIS");
             }
 
-            return Encoding.GetEncoding("Shift_JIS");
+            return Encoding.UTF8;
         }
         
         /// <summary>
@@ -446,7 +446,7 @@ namespace mojikanakun
 
         /// <summary>
         /// Asks only when a round was recorded after the last report save. Yes saves and
-        /// then closes, No closes, and Cancel leaves the window open.
+        /// then closes once the report is written, No closes, and Cancel leaves the window open.
         /// </summary>
         private void Exit_Click(object sender, EventArgs e)
         {
@@ -456,7 +456,7 @@ namespace mojikanakun
                 if (result == DialogResult.Yes)
                 {
                     ExportResults_Click(sender, e);
-                    Close();
+                    if (isSaved) Close();
                 }
                 else if (result == DialogResult.No)
                 {
@@ -545,7 +545,6 @@ namespace mojikanakun
             }
             else if (e.Alt && e.KeyCode == Keys.Right)
             {
-                skipCount++;
                 SkipLine();
                 e.SuppressKeyPress = true;
             }
@@ -754,12 +753,14 @@ namespace mojikanakun
         }
 
         /// <summary>
-        /// Advances without needing any input and is used both by Alt+Right and by the menu item.
-        /// At the end of the list it records the round only once, guarded by isFinished, and puts
-        /// the start prompt back.
+        /// Counts a skip and advances without needing any input while a round is in progress, and
+        /// is used both by Alt+Right and by the menu item. At the end of the list it records the
+        /// round only once, guarded by isFinished, and puts the start prompt back.
         /// </summary>
         private void SkipLine()
         {
+            if (currentLineIndex == -1 || isFinished) return;
+            skipCount++;
             currentLineIndex++;
             if (currentLineIndex >= randomLines.Count)
             {
@@ -1033,9 +1034,9 @@ namespace mojikanakun
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
                     File.WriteAllText(dlg.FileName, txt, Encoding.UTF8);
+                    isSaved = true;
                 }
             }
-            isSaved = true;
         }
 
         /// <summary>
@@ -1190,6 +1191,7 @@ namespace mojikanakun
                             CurrentLineIndex = currentLineIndex,
                             CorrectionCount = correctionCount,
                             SkipCount = skipCount,
+                            TypedCharCount = typedCharCount,
                             MistakeCount = mistakeCount,
                             RoundResults = roundResults,
                             ElapsedTime = (currentLineIndex >= 0 ? (DateTime.Now - startTime) : TimeSpan.Zero)
@@ -1229,6 +1231,7 @@ namespace mojikanakun
                             currentLineIndex = data.CurrentLineIndex;
                             correctionCount = data.CorrectionCount;
                             skipCount = data.SkipCount;
+                            typedCharCount = data.TypedCharCount;
                             mistakeCount = data.MistakeCount ?? new Dictionary<char, int>();
                             roundResults = data.RoundResults ?? new List<RoundResult>();
                             previousInputLength = 0;
@@ -1303,6 +1306,7 @@ namespace mojikanakun
             public int CurrentLineIndex { get; set; } = -1;
             public int CorrectionCount { get; set; } = 0;
             public int SkipCount { get; set; } = 0;
+            public int TypedCharCount { get; set; } = 0;
             public Dictionary<char, int> MistakeCount { get; set; } = new Dictionary<char, int>();
             public TimeSpan ElapsedTime { get; set; } = TimeSpan.Zero;
             public List<RoundResult> RoundResults { get; set; } = new List<RoundResult>();

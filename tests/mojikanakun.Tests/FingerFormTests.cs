@@ -34,6 +34,10 @@ namespace mojikanakun.Tests
                 Press(form, '?');
                 Assert.Equal("?", Ui.Text(form, "lblKey"));
                 Assert.Equal("右 小指 シフト＋下", Ui.Text(form, "lblGuide"));
+                Press(form, ']');
+                Assert.Equal("右 小指 ホーム段", Ui.Text(form, "lblGuide"));
+                Press(form, '=');
+                Assert.Equal("右 小指 シフト＋数字段", Ui.Text(form, "lblGuide"));
 
                 MenuItem(form, "設定2(&S)", "標準スタイル").PerformClick();
                 Assert.Equal("F", Ui.Text(form, "lblKey"));

@@ -99,6 +99,14 @@ namespace mojikanakun.Tests
             Ui.Call(form, "Exit_Click", null, EventArgs.Empty);
             Assert.NotNull(asked);
             Assert.False(form.IsDisposed);
+            // 「はい」で開いた保存ダイアログを取り消すと、保存されていないので閉じずにまた尋ねる
+            Ui.WhenOpen(f => f.Text == "確認", f => { Ui.WhenOpen(d => d.GetType().Name == "DialogForm", d => Ui.Click(d, "Cancel")); Ui.Click(f, "Yes"); });
+            Ui.Call(form, "Exit_Click", null, EventArgs.Empty);
+            Assert.False(form.IsDisposed);
+            asked = null;
+            Ui.WhenOpen(f => f.Text == "確認", f => { asked = f.Text; Ui.Click(f, "Cancel"); });
+            Ui.Call(form, "Exit_Click", null, EventArgs.Empty);
+            Assert.NotNull(asked);
             form.Close();
         }
 
@@ -120,6 +128,7 @@ namespace mojikanakun.Tests
                 Assert.Equal("utf-8", Detect("utf8.txt", Encoding.UTF8.GetBytes("ねこ\nいぬ")));
                 Assert.Equal("shift_jis", Detect("sjis.txt", Encoding.GetEncoding("shift_jis").GetBytes("ねこ\nいぬ")));
                 Assert.Equal("utf-8", Detect("ascii.txt", Encoding.ASCII.GetBytes("cat\ndog")));
+                Assert.Equal("utf-8", Detect("latin.txt", Encoding.UTF8.GetBytes("café\nねこ")));
             }
         }
 
@@ -152,19 +161,24 @@ namespace mojikanakun.Tests
 
         internal static void AssertSkipEndsTheRound(Form form)
         {
-            Open(form, "skip.txt", "abc\nde\n", Encoding.ASCII);
+            Open(form, "skip.txt", "abc\nde\nfg\n", Encoding.ASCII);
             try
             {
-                Key(form, Keys.Enter);
-                string first = Display(form);
-                Type(form, first[0] + "wxyzv");
-                Backspace(form, 5);
-                Type(form, first.Substring(1));
+                // 始める前のスキップは何もしない
                 Key(form, Keys.Alt | Keys.Right);
                 Assert.Equal("START:Enter", Display(form));
-                Assert.Matches(@"Skip1  速度 [1-9]\d*字/分  正確率 0\.0%$", Info(form));
+                Assert.DoesNotContain("1回目", Report(form));
+                Key(form, Keys.Enter);
+                Key(form, Keys.Alt | Keys.Right);
+                string second = Display(form);
+                Type(form, second[0] + "wxyzvu");
+                Backspace(form, 6);
+                Type(form, second.Substring(1));
+                Ui.Call(form, "SkipLine_Click", null, EventArgs.Empty);
+                Assert.Equal("START:Enter", Display(form));
+                Assert.Matches(@"Skip2  速度 [1-9]\d*字/分  正確率 0\.0%$", Info(form));
                 string[] report = Report(form).Split('\n');
-                Assert.Equal("スキップ 1", report[5]);
+                Assert.Equal("スキップ 2", report[5]);
                 Assert.Matches(@"^入力速度 [1-9]\d*字/分$", report[6]);
                 Assert.Equal("正確率 0.0%", report[7]);
             }
@@ -183,6 +197,7 @@ namespace mojikanakun.Tests
             Type(form, "x");
             Backspace(form);
             Type(form, first);
+            int typed = Ui.Get<int>(form, "typedCharCount");
             Ui.Pump(1100);
             Ui.AnswerFileDialog(session);
             Ui.Call(form, "ContinueSave_Click", null, EventArgs.Empty);
@@ -192,6 +207,7 @@ namespace mojikanakun.Tests
             Ui.AnswerFileDialog(session);
             Ui.Call(resumed, "ContinueLoad_Click", null, EventArgs.Empty);
             Assert.Equal(second, Display(resumed));
+            Assert.Equal(typed, Ui.Get<int>(resumed, "typedCharCount"));
             Assert.Matches(@"^00分0[1-9]秒\d  訂正 1  行 2/2 残り 1  \nミス " + first[0] + "1 $", Info(resumed));
             Type(resumed, second);
             Assert.Contains("1回目", Report(resumed));
