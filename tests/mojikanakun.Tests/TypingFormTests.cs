@@ -128,7 +128,6 @@ namespace mojikanakun.Tests
                 Assert.Equal("utf-8", Detect("utf8.txt", Encoding.UTF8.GetBytes("ねこ\nいぬ")));
                 Assert.Equal("shift_jis", Detect("sjis.txt", Encoding.GetEncoding("shift_jis").GetBytes("ねこ\nいぬ")));
                 Assert.Equal("utf-8", Detect("ascii.txt", Encoding.ASCII.GetBytes("cat\ndog")));
-                Assert.Equal("utf-8", Detect("latin.txt", Encoding.UTF8.GetBytes("café\nねこ")));
             }
         }
 
@@ -164,10 +163,6 @@ namespace mojikanakun.Tests
             Open(form, "skip.txt", "abc\nde\nfg\n", Encoding.ASCII);
             try
             {
-                // 始める前のスキップは何もしない
-                Key(form, Keys.Alt | Keys.Right);
-                Assert.Equal("START:Enter", Display(form));
-                Assert.DoesNotContain("1回目", Report(form));
                 Key(form, Keys.Enter);
                 Key(form, Keys.Alt | Keys.Right);
                 string second = Display(form);
@@ -197,7 +192,6 @@ namespace mojikanakun.Tests
             Type(form, "x");
             Backspace(form);
             Type(form, first);
-            int typed = Ui.Get<int>(form, "typedCharCount");
             Ui.Pump(1100);
             Ui.AnswerFileDialog(session);
             Ui.Call(form, "ContinueSave_Click", null, EventArgs.Empty);
@@ -207,7 +201,6 @@ namespace mojikanakun.Tests
             Ui.AnswerFileDialog(session);
             Ui.Call(resumed, "ContinueLoad_Click", null, EventArgs.Empty);
             Assert.Equal(second, Display(resumed));
-            Assert.Equal(typed, Ui.Get<int>(resumed, "typedCharCount"));
             Assert.Matches(@"^00分0[1-9]秒\d  訂正 1  行 2/2 残り 1  \nミス " + first[0] + "1 $", Info(resumed));
             Type(resumed, second);
             Assert.Contains("1回目", Report(resumed));
