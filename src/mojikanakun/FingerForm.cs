@@ -263,11 +263,11 @@ namespace mojikanakun
             {
                 string targetKey = null;
 
-                if ((int)e.KeyCode == 220)
+                if (e.KeyCode == Keys.Oem5)
                 {
                     targetKey = "UpperBackslashKey";
                 }
-                else if ((int)e.KeyCode == 226 || (int)e.KeyCode == 220)
+                else if (e.KeyCode == Keys.OemBackslash || e.KeyCode == Keys.Oem5)
                 {
                     targetKey = "LowerBackslashKey";
                 }

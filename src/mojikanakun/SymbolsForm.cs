@@ -289,7 +289,7 @@ namespace mojikanakun
             if (correct == "\\")
             {
                 // 日本語キーボードの¥や全角¥で入力された場合
-                if (e.KeyChar == '\\' || e.KeyChar == '¥' || e.KeyChar == 65509)
+                if (e.KeyChar == '\\' || e.KeyChar == '¥' || e.KeyChar == '￥')
                 {
                     input = "\\";
                 }
