@@ -154,20 +154,20 @@ namespace mojikanakun
 
                 helpForm.Controls.Add(txtHelp);
 
-                helpForm.KeyDown += (i, l) =>
+                helpForm.KeyDown += (s2, e2) =>
                 {
-                    if (l.KeyCode == Keys.Escape)
+                    if (e2.KeyCode == Keys.Escape)
                     {
                         helpForm.Close();
                     }
                 };
 
-                txtHelp.KeyDown += (r, t) =>
+                txtHelp.KeyDown += (s2, e2) =>
                 {
-                    if (t.KeyCode == Keys.Escape)
+                    if (e2.KeyCode == Keys.Escape)
                     {
                         helpForm.Close();
-                        t.Handled = true;
+                        e2.Handled = true;
                     }
                 };
 

@@ -69,8 +69,8 @@ namespace mojikanakun
 
             Shown += (s, e) =>
             {
-                var (key, g, pos) = keySequence[currentIndex];
-                lblKey.Text = key; lblGuide.Text = g + " " + pos;
+                var (key, hand, pos) = keySequence[currentIndex];
+                lblKey.Text = key; lblGuide.Text = hand + " " + pos;
                 try { Clipboard.SetText(lblGuide.Text); } catch { }
                 var delay = new Timer { Interval = 500 };
                 delay.Tick += (s2, e2) => { try { Clipboard.SetText(key); } catch { }; delay.Stop(); delay.Dispose(); };
@@ -169,18 +169,18 @@ namespace mojikanakun
                 textBox.SelectionLength = 0;
                 helpForm.Controls.Add(textBox);
 
-                helpForm.KeyDown += (i, l) => {
-                    if (l.KeyCode == Keys.Escape)
+                helpForm.KeyDown += (s2, e2) => {
+                    if (e2.KeyCode == Keys.Escape)
                     {
                         helpForm.Close();
                     }
                 };
 
-                textBox.KeyDown += (r, t) => {
-                    if (t.KeyCode == Keys.Escape)
+                textBox.KeyDown += (s2, e2) => {
+                    if (e2.KeyCode == Keys.Escape)
                     {
                         helpForm.Close();
-                        t.Handled = true;
+                        e2.Handled = true;
                     }
                 };
 
@@ -212,13 +212,13 @@ namespace mojikanakun
 
         private void AutoScaleFont()
         {
-            float h = Math.Min(ClientSize.Width, ClientSize.Height) / 7f;
-            if (h <= 0) return;
-            float g = h / 4f;
-            float a = h / 4.5f;
-            lblKey.Font = new Font("Meiryo", h, FontStyle.Regular);
-            lblGuide.Font = new Font("Meiryo", g, FontStyle.Bold);
-            lblHint.Font = new Font("Meiryo", a, FontStyle.Bold);
+            float keySize = Math.Min(ClientSize.Width, ClientSize.Height) / 7f;
+            if (keySize <= 0) return;
+            float guideSize = keySize / 4f;
+            float hintSize = keySize / 4.5f;
+            lblKey.Font = new Font("Meiryo", keySize, FontStyle.Regular);
+            lblGuide.Font = new Font("Meiryo", guideSize, FontStyle.Bold);
+            lblHint.Font = new Font("Meiryo", hintSize, FontStyle.Bold);
         }
 
         private void UpdateDisplay()

@@ -168,13 +168,13 @@ namespace mojikanakun
                 underlinePanel.Width = currentLabel.Width - (frameLeftMargin * 2);
                 underlinePanel.Location = new Point(currentLabel.Left, currentLabel.Bottom);
 
-                int frameSize = 30;
+                int otherFontSize = 30;
                 int spacing = 0; // 子ラベル間の間隔
                 int extraV = 10; // 高さの余白
                 int yNext = underlinePanel.Bottom + 20; // 下線の少し下から始める
                 for (int i = 0; i < otherLabels.Length; i++)
                 {
-                    Font f = new Font("Meiryo", frameSize, FontStyle.Bold);
+                    Font f = new Font("Meiryo", otherFontSize, FontStyle.Bold);
                     int h = (int)Math.Ceiling(f.GetHeight(g)) + extraV;
                     int fixedInner = frameW - (frameLeftMargin * 2);
                     int fixedLeft = centerX + frameLeftMargin;

@@ -250,15 +250,15 @@ namespace mojikanakun
         private void ResizeFonts()
         {
             if (ClientSize.Height <= 0) return;
-            float rgLetter = Math.Max(24, (ClientSize.Height * 0.18f));
-            float rgOther = Math.Max(10, (ClientSize.Height * 0.05f));
-            lblLetter.Font = new Font("Meiryo", rgLetter);
-            lblGuide.Font = new Font("Meiryo", rgOther);
-            lblStart.Font = new Font("Meiryo", rgOther);
-            lblTimer.Font = new Font("Meiryo", rgOther);
-            lblAccuracy.Font = new Font("Meiryo", rgOther);
-            lblError.Font = new Font("Meiryo", rgOther);
-            lblErrorDetails.Font = new Font("Meiryo", rgOther);
+            float letterSize = Math.Max(24, (ClientSize.Height * 0.18f));
+            float otherSize = Math.Max(10, (ClientSize.Height * 0.05f));
+            lblLetter.Font = new Font("Meiryo", letterSize);
+            lblGuide.Font = new Font("Meiryo", otherSize);
+            lblStart.Font = new Font("Meiryo", otherSize);
+            lblTimer.Font = new Font("Meiryo", otherSize);
+            lblAccuracy.Font = new Font("Meiryo", otherSize);
+            lblError.Font = new Font("Meiryo", otherSize);
+            lblErrorDetails.Font = new Font("Meiryo", otherSize);
             // lblGuideの上部に隙間を追加
             int topMargin = (int)(ClientSize.Height * 0.1);
             lblGuide.Padding = new Padding(0, topMargin, 0, 0);

@@ -703,8 +703,8 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                     }
                     else
                     {
-                        int skippedChars = totalMistakes + skipCount;
-                        accuracy = totalChars > 0 ? (double)(totalChars - skippedChars) / totalChars * 100 : 100;
+                        int deductedChars = totalMistakes + skipCount;
+                        accuracy = totalChars > 0 ? (double)(totalChars - deductedChars) / totalChars * 100 : 100;
                         accuracy = Math.Max(0, accuracy);
                     }
 

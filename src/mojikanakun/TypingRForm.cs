@@ -139,9 +139,9 @@ namespace mojikanakun
 
                 helpForm.Controls.Add(txt);
 
-                helpForm.KeyDown += (i, l) =>
+                helpForm.KeyDown += (s2, e2) =>
                 {
-                    if (l.KeyCode == Keys.Escape)
+                    if (e2.KeyCode == Keys.Escape)
                     {
                         helpForm.Close();
                     }
@@ -149,12 +149,12 @@ namespace mojikanakun
                 
                 // Escape closes the help window from its text box and is marked handled so the box
                 // does not process it further.
-                txt.KeyDown += (r, t) =>
+                txt.KeyDown += (s2, e2) =>
                 {
-                    if (t.KeyCode == Keys.Escape)
+                    if (e2.KeyCode == Keys.Escape)
                     {
                         helpForm.Close();
-                        t.Handled = true;
+                        e2.Handled = true;
                     }
                 };
 
@@ -255,11 +255,11 @@ namespace mojikanakun
             Controls.Add(menuStrip);
 
             // ------------------ 通常のレイアウト ------------------
-            var p = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, ColumnCount = 1 };
-            p.RowStyles.Add(new RowStyle(SizeType.Percent, 40F));
-            p.RowStyles.Add(new RowStyle(SizeType.Percent, 40F));
-            p.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));
-            Controls.Add(p);
+            var layout = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, ColumnCount = 1 };
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 40F));
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 40F));
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 50F));
+            Controls.Add(layout);
 
             txtDisplay = new TextBox() { Dock = DockStyle.Fill };
             txtDisplay.Multiline = true;
@@ -269,7 +269,7 @@ namespace mojikanakun
             txtDisplay.Font = new Font("Meiryo", 70);
             txtDisplay.BorderStyle = BorderStyle.None;
             txtDisplay.Margin = new Padding(0, 80, 0, 0);
-            p.Controls.Add(txtDisplay, 0, 0);
+            layout.Controls.Add(txtDisplay, 0, 0);
 
             txtInput = new TextBox() { Dock = DockStyle.Fill };
             txtInput.Multiline = true;
@@ -278,7 +278,7 @@ namespace mojikanakun
             txtInput.Font = new Font("Meiryo", 70);
             txtInput.BorderStyle = BorderStyle.None;
             txtInput.KeyDown += TxtInput_KeyDown;
-            p.Controls.Add(txtInput, 0, 1);
+            layout.Controls.Add(txtInput, 0, 1);
 
             txtInfo = new TextBox() { Dock = DockStyle.Fill };
             txtInfo.Multiline = true;
@@ -289,7 +289,7 @@ namespace mojikanakun
             txtInfo.BorderStyle = BorderStyle.None;
             txtInfo.ScrollBars = ScrollBars.None;
             txtInfo.Text = string.Format("00秒  訂正 0  データ 0  ミス 0");
-            p.Controls.Add(txtInfo, 0, 2);
+            layout.Controls.Add(txtInfo, 0, 2);
 
             txtDisplay.KeyDown += Txt_KeyDown_Tab;
             txtInput.KeyDown += Txt_KeyDown_Tab;
@@ -780,9 +780,9 @@ namespace mojikanakun
                     {
                         // Here accuracy is (all characters − mistakes − skips) / all characters ×
                         // 100, floored at 0: 20 characters, 2 mistakes and 1 skip give 85.0.
-                        int totalSkip = totalMistakes + skipCount;
+                        int deductedChars = totalMistakes + skipCount;
                         accuracy = totalCharCount > 0
-                            ? ((double)(totalCharCount - totalSkip) / totalCharCount) * 100
+                            ? ((double)(totalCharCount - deductedChars) / totalCharCount) * 100
                             : 100;
                         accuracy = Math.Max(0, accuracy);
                     }
@@ -859,22 +859,22 @@ namespace mojikanakun
             else if (isFinished && startTime != DateTime.MinValue)
                 ts = DateTime.Now - startTime;
 
-            int rem;
+            int remainingLines;
             if (randomLines.Count == 0)
-                rem = 0;
+                remainingLines = 0;
             else if (currentLineIndex == -1 && !isFinished)
-                rem = randomLines.Count;
+                remainingLines = randomLines.Count;
             else if (isFinished)
-                rem = 0;
+                remainingLines = 0;
             else
-                rem = Math.Max(randomLines.Count - currentLineIndex, 0);
+                remainingLines = Math.Max(randomLines.Count - currentLineIndex, 0);
 
             // Mistakes are listed as character followed by count, such as "a2 b1 ", or "0" when
             // there are none.
-            string mstr = "";
+            string mistakeStr = "";
             foreach (var kv in mistakeCount)
-                mstr += $"{kv.Key}{kv.Value} ";
-            if (string.IsNullOrWhiteSpace(mstr)) mstr = "0";
+                mistakeStr += $"{kv.Key}{kv.Value} ";
+            if (string.IsNullOrWhiteSpace(mistakeStr)) mistakeStr = "0";
 
             int lineNumber = (currentLineIndex >= 0 && currentLineIndex < randomLines.Count)
                              ? currentLineIndex + 1
@@ -885,9 +885,9 @@ namespace mojikanakun
             string info =
                 $"{ts.Minutes:D2}分{ts.Seconds:D2}秒{(int)(ts.Milliseconds / 100)}  " +
                 $"訂正 {correctionCount}  " +
-                $"行 {lineNumber}/{totalLines} 残り {rem}  " +
+                $"行 {lineNumber}/{totalLines} 残り {remainingLines}  " +
                 Environment.NewLine +
-                $"ミス {mstr}";
+                $"ミス {mistakeStr}";
 
             if (isFinished)
             {
@@ -979,14 +979,14 @@ namespace mojikanakun
             fileMenu.DropDownItems.Add(closeItem);
             menu.Items.Add(fileMenu);
 
-            fileMenu.DropDownOpening += (s, x) => {
+            fileMenu.DropDownOpening += (s, ev) => {
                 foreach (ToolStripItem item in fileMenu.DropDownItems) {
                     item.Tag = item.Font;
                     item.Font = new Font(item.Font.FontFamily, 26f);
                 }
             };
 
-            fileMenu.DropDownClosed += (s, x) => {
+            fileMenu.DropDownClosed += (s, ev) => {
                 foreach (ToolStripItem item in fileMenu.DropDownItems) {
                     if (item.Tag is Font oldFont) item.Font = oldFont;
                 }
@@ -1057,9 +1057,9 @@ namespace mojikanakun
                 // instead of wrapping at the hour.
                 sb.AppendLine($"{(int)r.Elapsed.TotalMinutes:D2}分{r.Elapsed.Seconds:D2}秒{(int)(r.Elapsed.Milliseconds / 100)}");
                 sb.AppendLine($"訂正 {r.CorrectionCount}");
-                string mstr = GetMistakeString(r, false);
-                if (string.IsNullOrWhiteSpace(mstr)) mstr = "0";
-                sb.AppendLine($"ミス {mstr}");
+                string mistakeStr = GetMistakeString(r, false);
+                if (string.IsNullOrWhiteSpace(mistakeStr)) mistakeStr = "0";
+                sb.AppendLine($"ミス {mistakeStr}");
                 sb.AppendLine($"スキップ {r.SkipCount}");
                 sb.AppendLine($"入力速度 {r.Speed}字/分");
                 sb.AppendLine($"正確率 {r.Accuracy:F1}%");
