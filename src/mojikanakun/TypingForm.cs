@@ -349,8 +349,7 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                     byte[] bytes = File.ReadAllBytes(filePath);
                     var decoder = Encoding.UTF8.GetDecoder();
                     char[] chars = new char[decoder.GetCharCount(bytes, 0, bytes.Length)];
-                    int charsUsed = 0;
-                    try { charsUsed = decoder.GetChars(bytes, 0, bytes.Length, chars, 0, true); }
+                    try { decoder.GetChars(bytes, 0, bytes.Length, chars, 0, true); }
                     catch (DecoderFallbackException) { return Encoding.GetEncoding("Shift_JIS"); }
                     return Encoding.UTF8;
                 }
@@ -473,7 +472,6 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                 if (currentLineIndex >= 0 && currentLineIndex < randomLines.Count)
                 {
                     string currentCorrectLine = randomLines[currentLineIndex].Trim();
-                    string currentInput = (sender as TextBox).Text.Trim();
 
                     Task.Delay(1).ContinueWith(_ => 
                     {
@@ -629,8 +627,7 @@ Tab（最終行入力後）：表示欄、入力欄、成績欄をカーソル�
                 txtInput.Text = "";
                 PcTalkerHelper.Speak("入力完了です！エンターキーでスタート");
 
-                string infoText = txtInfo.Text;
-                txtInfo.Text = $"{infoText}  {speed}字/分";
+                txtInfo.Text += $"  {speed}字/分";
             }
             else
             {

@@ -288,7 +288,7 @@ namespace mojikanakun
             txtInfo.Font = new Font("Meiryo", 46);
             txtInfo.BorderStyle = BorderStyle.None;
             txtInfo.ScrollBars = ScrollBars.None;
-            txtInfo.Text = string.Format("00秒  訂正 0  データ 0  ミス 0");
+            txtInfo.Text = "00秒  訂正 0  データ 0  ミス 0";
             layout.Controls.Add(txtInfo, 0, 2);
 
             txtDisplay.KeyDown += Txt_KeyDown_Tab;
@@ -353,10 +353,9 @@ namespace mojikanakun
                     byte[] originalBytes = File.ReadAllBytes(filePath);
                     Decoder decoder = Encoding.UTF8.GetDecoder();
                     char[] chars = new char[decoder.GetCharCount(originalBytes, 0, originalBytes.Length)];
-                    int charsDecoded = 0;
                     try
                     {
-                        charsDecoded = decoder.GetChars(originalBytes, 0, originalBytes.Length, chars, 0, true);
+                        decoder.GetChars(originalBytes, 0, originalBytes.Length, chars, 0, true);
                     }
                     catch (DecoderFallbackException)
                     {
@@ -519,8 +518,6 @@ namespace mojikanakun
                 if (currentLineIndex >= 0 && currentLineIndex < randomLines.Count)
                 {
                     string currentCorrectLine = randomLines[currentLineIndex].Trim();
-
-                    string currentText = ((TextBox)sender).Text.Trim();
 
                     // After the deletion has landed, the input is compared again, because removing
                     // surplus characters can complete the line. For example, line "abc" with input
@@ -692,8 +689,7 @@ namespace mojikanakun
                 
                 // Appends the speed to the text currently shown; the next UpdateInfo call replaces
                 // it whenever its own text differs.
-                string baseText = txtInfo.Text;
-                txtInfo.Text = baseText + $"  {speed}字/分";
+                txtInfo.Text += $"  {speed}字/分";
             }
             else
             {
@@ -883,7 +879,7 @@ namespace mojikanakun
 
             // 65.37 seconds are shown as 01分05秒3, with the last digit being tenths of a second.
             string info =
-                $"{ts.Minutes:D2}分{ts.Seconds:D2}秒{(int)(ts.Milliseconds / 100)}  " +
+                $"{ts.Minutes:D2}分{ts.Seconds:D2}秒{(ts.Milliseconds / 100)}  " +
                 $"訂正 {correctionCount}  " +
                 $"行 {lineNumber}/{totalLines} 残り {remainingLines}  " +
                 Environment.NewLine +
@@ -1055,7 +1051,7 @@ namespace mojikanakun
                 sb.AppendLine($"{round}回目");
                 // The minutes use TotalMinutes cast to int, so a 75-minute round prints 75分
                 // instead of wrapping at the hour.
-                sb.AppendLine($"{(int)r.Elapsed.TotalMinutes:D2}分{r.Elapsed.Seconds:D2}秒{(int)(r.Elapsed.Milliseconds / 100)}");
+                sb.AppendLine($"{(int)r.Elapsed.TotalMinutes:D2}分{r.Elapsed.Seconds:D2}秒{(r.Elapsed.Milliseconds / 100)}");
                 sb.AppendLine($"訂正 {r.CorrectionCount}");
                 string mistakeStr = GetMistakeString(r, false);
                 if (string.IsNullOrWhiteSpace(mistakeStr)) mistakeStr = "0";
@@ -1103,7 +1099,7 @@ namespace mojikanakun
                 TimeSpan avgTs = TimeSpan.FromTicks(avgTicks);
                 int avgMin = (int)avgTs.TotalMinutes;
                 int avgSec = avgTs.Seconds;
-                int avgDec = (int)(avgTs.Milliseconds / 100);
+                int avgDec = avgTs.Milliseconds / 100;
                 avgTime = $"{avgMin:D2}分{avgSec:D2}秒{avgDec}";
             }
             
