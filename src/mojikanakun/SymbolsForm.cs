@@ -5,8 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Diagnostics;
-using System.Resources;
-using System.ComponentModel;
 using System.IO;
 
 namespace mojikanakun
