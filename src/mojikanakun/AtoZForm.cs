@@ -194,8 +194,8 @@ namespace mojikanakun
                 Dock = DockStyle.Fill,
                 RowCount = 3
             };
-            leftLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 60));//Letter表示ラヴル
-            leftLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 50));//Guide表示ラヴェル
+            leftLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 60));//Letter表示ラベル
+            leftLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 50));//Guide表示ラベル
             leftLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 20));//Start表示ラベル
             layout.Controls.Add(leftLayout, 0, 0);
             var rightPanel = new FlowLayoutPanel

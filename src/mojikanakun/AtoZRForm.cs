@@ -385,13 +385,13 @@ Spaceキーでスタートします。
             results.Add(resultBlock);
             isResultExported = false;
 
-            // ★読み上げ用（先に作っておく）
+            // 読み上げ用（先に作っておく）
             string readText = $"{lblTimer.Text}、{lblAccuracy.Text}、エラー {errorCounts.Values.Sum()}";
             if (!string.IsNullOrEmpty(errorLine))
                 readText += "、" + errorLine;
             readText += "、スペースキーでスタート";
 
-            // ★クリップボードにセット
+            // クリップボードにセット
             try { Clipboard.SetText(readText); } catch { }
 
             lblGuide.Text = "";
